@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.Serialization;
@@ -114,7 +115,7 @@ public class ScratchTests
         info.AddValue("srcImageLocation", "old.png");
         info.AddValue("srcImage", null);
         info.AddValue("scratchDefaults", new ScratchInfo());
-        info.AddValue("scratches", new System.Collections.Generic.List<Scratch>());
+        info.AddValue("scratches", new List<Scratch>());
         info.AddValue("Red", new Rectangle());
         info.AddValue("Green", new Rectangle());
         info.AddValue("Blue", new Rectangle());
@@ -159,7 +160,7 @@ public class ScratchTests
         Assert.Equal(file, project.srcImageLocation);
         Assert.Equal(100, project.srcImage.Width);
 
-        project.Scale = new System.Collections.Generic.KeyValuePair<Point, Point>(new Point(10, 10), new Point(10, 128));
+        project.Scale = new KeyValuePair<Point, Point>(new Point(10, 10), new Point(10, 128));
         project.ScaleImage();
         Assert.Equal(200, project.srcImage.Width);
         Assert.Equal(100, project.srcImage.Height);
