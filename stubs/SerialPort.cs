@@ -14,6 +14,12 @@ namespace System.IO.Ports
         /// </summary>
         public static string NextReply;
 
+        /// <summary>
+        /// For tests only: when set, the reply to the next line written ends with this text, which
+        /// reaches the buffer just after the first read of it, as bytes still on the line do.
+        /// </summary>
+        public static string ArrivesAfterRead;
+
         public int BaudRate;
         public Parity Parity;
         public Encoding Encoding;
@@ -30,6 +36,7 @@ namespace System.IO.Ports
 
         private StringBuilder received = new StringBuilder();
         private object line = new object();
+        private string stillOnTheLine;
 
         public static string[] GetPortNames()
         {
@@ -53,6 +60,7 @@ namespace System.IO.Ports
             {
                 reply = Answer(text);
             }
+            stillOnTheLine = Interlocked.Exchange(ref ArrivesAfterRead, null);
             if (!string.IsNullOrEmpty(reply))
             {
                 new Thread(() => Arrive(reply)) { IsBackground = true }.Start();
@@ -90,6 +98,11 @@ namespace System.IO.Ports
                     if (handler != null)
                     {
                         handler(this, null);
+                        // Bytes that reached the buffer while the handler ran raise it again.
+                        if (received.Length > 0)
+                        {
+                            handler(this, null);
+                        }
                         return;
                     }
                 }
@@ -103,15 +116,9 @@ namespace System.IO.Ports
             {
                 string text = received.ToString();
                 received.Clear();
+                received.Append(stillOnTheLine);
+                stillOnTheLine = null;
                 return text;
-            }
-        }
-
-        public void DiscardInBuffer()
-        {
-            lock (received)
-            {
-                received.Clear();
             }
         }
     }

@@ -27,6 +27,11 @@ public class MachineLinkTests
         typeof(QCCOM).Assembly.GetType("System.IO.Ports.SerialPort").GetField("NextReply").SetValue(null, text);
     }
 
+    static void ArrivesAfterRead(string text)
+    {
+        typeof(QCCOM).Assembly.GetType("System.IO.Ports.SerialPort").GetField("ArrivesAfterRead").SetValue(null, text);
+    }
+
     // What the last QCCOM wrote to comlog.log, read after its Dispose.
     static string LastLog()
     {
@@ -60,6 +65,12 @@ public class MachineLinkTests
             Assert.Equal("* 11\r", reply);
 
             NextReply("\u0007# 10\u00ff 0000 2000\r");
+            Assert.True(qc.SendCommand("@16 7"));
+            Assert.Equal(ControllerResponse.Data, qc.ReadPacket(ref reply));
+            Assert.Equal("# 10 0000 2000\r", reply);
+
+            NextReply("# 10 00");
+            ArrivesAfterRead("00 2000\r");
             Assert.True(qc.SendCommand("@16 7"));
             Assert.Equal(ControllerResponse.Data, qc.ReadPacket(ref reply));
             Assert.Equal("# 10 0000 2000\r", reply);

@@ -48,12 +48,16 @@ public class ScratchTests
         Scratch other = NewScratch("b");
         other.StartAnalysisAt = 7;
         other.scratchData.tipWidth = 2.5;
+        other.Gamma = 1.8;
+        other.SinglePointNormalization = true;
         scratch.Copy(other);
         other.scratchData.data.NormalLoad[0] = 99;
         other.processedImage.SetPixel(3, 4, Color.Blue);
         Assert.Equal("b", scratch.scratchName);
         Assert.Equal(7, scratch.StartAnalysisAt);
         Assert.Equal(2.5, scratch.scratchData.tipWidth);
+        Assert.Equal(1.8, scratch.Gamma);
+        Assert.True(scratch.SinglePointNormalization);
         Assert.Equal(1, scratch.scratchData.data.NormalLoad[0]);
         Assert.Equal(Color.Red.ToArgb(), scratch.processedImage.GetPixel(3, 4).ToArgb());
     }

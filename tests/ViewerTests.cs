@@ -89,6 +89,11 @@ public class ViewerTests
         Assert.False(viewer.displayMarker);
         Assert.Equal(0, viewer.targetScratch.StartAnalysisAt);
 
+        viewer.ScratchStartOffset = 2;
+        assist.DropDownItems[0].PerformClick();
+        Raise(viewer.ScratchImage, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 80, 20, 0));
+        Assert.Equal(80 - 23, viewer.targetScratch.StartAnalysisAt);
+
         Raise(viewer, "OnKeyPress", new KeyPressEventArgs((char)27));
         Assert.True(viewer.IsDisposed);
         Assert.True(viewer.SDV.IsDisposed);

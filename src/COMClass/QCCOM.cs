@@ -92,7 +92,7 @@ namespace COMClass
                    // appending.
                    if(f.Length > 8388608)
                    {
-                       List<string> logfiletrunc = new List<string>(File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Scratch Operating Software") + "\\comlog.log", Encoding.ASCII));
+                       List<string> logfiletrunc = new List<string>(File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Scratch Operating Software") + "\\comlog.log", Encoding.UTF8));
                        // For 7 lines this keeps GetRange(4, 3), the last three; an odd count drops
                        // the middle line too.
                        File.WriteAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Scratch Operating Software") + "\\comlog.log", logfiletrunc.GetRange((int)Math.Ceiling((double)logfiletrunc.Count / 2), (int)Math.Floor((double)logfiletrunc.Count / 2)).ToArray());
@@ -562,6 +562,7 @@ namespace COMClass
            // Cleared before hooking up handlers so bytes from an earlier reply never prefix this
            // one.
            Packet = "";
+           Signal.Reset();
 
            QCCOMPort.ReadTimeout = TimeOut;
 
@@ -583,8 +584,8 @@ namespace COMClass
                RunCommandUntil = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + TimeOut;
                RunFinally = RunCommandUntil + FinalTimeOut;
                Signal.WaitOne();
-               // Reset after waking so the next read waits again; a Set raised with no read
-               // pending is cleared here without being waited on.
+               // Reset after waking so the next read waits again; a Set raised after that, with
+               // no read pending, is cleared when the next read starts.
                Signal.Reset(); //Set the event wait state. The wait function will wait for the signal event to be set.
 
                Message = Packet;
@@ -690,8 +691,6 @@ namespace COMClass
 
                Packet += FilterCharacters(QCCOMPort.ReadExisting()); //Build Packet ignoring wild characters
                LogMessage("Building Packet: " + Packet);
-               // Discarding here can lose bytes arriving between ReadExisting and this call.
-               QCCOMPort.DiscardInBuffer(); //Flush the buffer
 
                if(string.IsNullOrEmpty(Packet) == true)
                {
@@ -805,7 +804,7 @@ namespace COMClass
        {
            try
            {
-               sr.Close();
+               sr?.Close();
                EEH = null;
                TimeOutClock.Dispose();
 

@@ -25,7 +25,7 @@ namespace ScratchOperatingSoftware
                     if (fi.Length > 8388608) // 8mb 
                     {
                         List<string> lines = new List<string>(File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                   @"Scratch Operating Software") + @"\debug.log", Encoding.ASCII));
+                                   @"Scratch Operating Software") + @"\debug.log", Encoding.UTF8));
                         File.WriteAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                    @"Scratch Operating Software") + @"\debug.log", lines.GetRange((int)Math.Ceiling(lines.Count / 2.0), (int)Math.Floor(lines.Count / 2.0)).ToArray());
                     }
@@ -84,8 +84,8 @@ namespace ScratchOperatingSoftware
         }
         public static void Close()
         {
-            DebugConsole.sr.Close();
-            DebugConsole.fp.Close();
+            DebugConsole.sr?.Close();
+            DebugConsole.fp?.Close();
         }
     }
 }

@@ -148,6 +148,9 @@ namespace VSA
             MeanNormalLoadAtStart = other.MeanNormalLoadAtStart;
 
             StartAnalysisAt = other.StartAnalysisAt;
+
+            Gamma = other.Gamma;
+            SinglePointNormalization = other.SinglePointNormalization;
         }
         public Scratch(SerializationInfo info, StreamingContext ctxt)
         {

@@ -45,7 +45,7 @@ namespace VSA
                 p.Color = Color.White;
                 marker = e.X;
                 displayMarker = true;
-                targetScratch.StartAnalysisAt = (e.X - ScratchStartOffset);
+                targetScratch.StartAnalysisAt = (e.X - targetScratch.ConvertMMtoPixels(ScratchStartOffset));
                 targetScratch.Version = Scratch.CurrentVersion;
             }
         }

@@ -45,7 +45,9 @@ namespace VSA
                 double ScaleLength = 236.2206;
                 double distance = Math.Sqrt(Math.Pow((double)(Scale.Key.X - Scale.Value.X), 2) + Math.Pow((double)(Scale.Key.Y - Scale.Value.Y), 2));
                 double scaleX = ScaleLength / distance;
-                srcImage = new Bitmap(srcImage, new Size((int)((double)srcImage.Width * scaleX), (int)((double)srcImage.Height * scaleX)));
+                Bitmap unscaled = srcImage;
+                srcImage = new Bitmap(unscaled, new Size((int)((double)unscaled.Width * scaleX), (int)((double)unscaled.Height * scaleX)));
+                unscaled.Dispose();
             }
 
         }
@@ -172,6 +174,7 @@ namespace VSA
 
         public void updateSrcImage(string srcImageFileName)
         {
+            srcImage?.Dispose();
             if (srcImageFileName == null)
             {
                 srcImageLocation = null;
