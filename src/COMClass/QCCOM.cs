@@ -641,12 +641,10 @@ namespace COMClass
        {
            StringBuilder output = new StringBuilder();
 
-           string str = input;
-
-           for (int i = 0; i < str.Length; i++)
+           for (int i = 0; i < input.Length; i++)
            {
 
-               char ch = str[i];
+               char ch = input[i];
 
                if ((ch >= '0' && ch <= '9') || (ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'))
                {

@@ -47,7 +47,7 @@ namespace VSA
         }
         public double ConvertPixelstoMM(int Pixels)
         {
-            return ((double)Pixels) * 25.4 / 300.0;
+            return Pixels * 25.4 / 300.0;
         }
 
         public void Clear()

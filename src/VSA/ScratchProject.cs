@@ -43,10 +43,10 @@ namespace VSA
 
 
                 double ScaleLength = 236.2206;
-                double distance = Math.Sqrt(Math.Pow((double)(Scale.Key.X - Scale.Value.X), 2) + Math.Pow((double)(Scale.Key.Y - Scale.Value.Y), 2));
+                double distance = Math.Sqrt(Math.Pow(Scale.Key.X - Scale.Value.X, 2) + Math.Pow(Scale.Key.Y - Scale.Value.Y, 2));
                 double scaleX = ScaleLength / distance;
                 Bitmap unscaled = srcImage;
-                srcImage = new Bitmap(unscaled, new Size((int)((double)unscaled.Width * scaleX), (int)((double)unscaled.Height * scaleX)));
+                srcImage = new Bitmap(unscaled, new Size((int)(unscaled.Width * scaleX), (int)(unscaled.Height * scaleX)));
                 unscaled.Dispose();
             }
 
