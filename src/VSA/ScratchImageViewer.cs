@@ -52,7 +52,7 @@ namespace VSA
 
         void ScratchImageViewer_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (e.KeyChar == 27)
+            if (e.KeyChar == (char)Keys.Escape)
             {
                 this.Close();
                 if (SDV != null)
