@@ -10,8 +10,8 @@ namespace VSA
     {
         public ScratchDataViewer.ScratchDataViewer SDV;
         public Scratch displayScratch;
-        private Pen p;
-        private Pen m;
+        private Pen linePen;
+        private Pen markerPen;
         private int lineposition;
         public int marker;
         public bool displayMarker;
@@ -20,10 +20,10 @@ namespace VSA
         public int ScratchStartOffset = 0; //in mm
         public ScratchImageViewer()
         {
-            p = new Pen(Color.White);
-            p.Width = 1;
-            m = new Pen(Color.Violet);
-            m.Width = 1;
+            linePen = new Pen(Color.White);
+            linePen.Width = 1;
+            markerPen = new Pen(Color.Violet);
+            markerPen.Width = 1;
             displayMarker = false;
             marker = 0;
 
@@ -42,7 +42,7 @@ namespace VSA
             if (startAnalysisFromToolStripMenuItem.Checked)
             {
                 startAnalysisFromToolStripMenuItem.Checked = false;
-                p.Color = Color.White;
+                linePen.Color = Color.White;
                 marker = e.X;
                 displayMarker = true;
                 targetScratch.StartAnalysisAt = (e.X - targetScratch.ConvertMMtoPixels(ScratchStartOffset));
@@ -77,19 +77,19 @@ namespace VSA
         private void ImagePanel_Paint(object sender, PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.DrawLine(p, new Point(lineposition + 3, 0), new Point(lineposition + 3, ScratchImage.Height + 104));
+            g.DrawLine(linePen, new Point(lineposition + 3, 0), new Point(lineposition + 3, ScratchImage.Height + 104));
             if (displayMarker)
             {
-                g.DrawLine(m, new Point(marker + 3, 0), new Point(marker + 3, ScratchImage.Height + 104));
+                g.DrawLine(markerPen, new Point(marker + 3, 0), new Point(marker + 3, ScratchImage.Height + 104));
             }
         }
         private void ScratchImage_Paint(object sender, PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.DrawLine(p, new Point(lineposition, 0), new Point(lineposition, ScratchImage.Height));
+            g.DrawLine(linePen, new Point(lineposition, 0), new Point(lineposition, ScratchImage.Height));
             if (displayMarker)
             {
-                g.DrawLine(m, new Point(marker, 0), new Point(marker, ScratchImage.Height));
+                g.DrawLine(markerPen, new Point(marker, 0), new Point(marker, ScratchImage.Height));
             }
             if (sender == ScratchImage)
             {
@@ -99,7 +99,7 @@ namespace VSA
         private void ScratchRawImage_Paint(object sender, PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.DrawLine(p, new Point(lineposition, 0), new Point(lineposition, ScratchImage.Height));
+            g.DrawLine(linePen, new Point(lineposition, 0), new Point(lineposition, ScratchImage.Height));
             if (sender == ScratchImage)
             {
                 ScratchImage.Refresh();
@@ -152,7 +152,7 @@ namespace VSA
         private void startAnalysisFromToolStripMenuItem_Click(object sender, EventArgs e)
         {
             startAnalysisFromToolStripMenuItem.Checked = true;
-            p.Color = Color.HotPink;
+            linePen.Color = Color.HotPink;
         }
 
         private void clearToolStripMenuItem_Click(object sender, EventArgs e)
